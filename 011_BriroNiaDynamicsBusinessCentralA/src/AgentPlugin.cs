@@ -1,0 +1,19 @@
+/*
+ * Attributes that export a class as a System.Composition IAgentPlugin with a root path as
+ * metadata, and tag plugin methods with an HTTP method as metadata.
+ */
+using System.Composition;
+
+namespace BriroNia.Dynamics.BusinessCentral.Agent.Common;
+
+[MetadataAttribute, AttributeUsage(AttributeTargets.Class)]
+public sealed class AgentPluginAttribute(string rootPath) : ExportAttribute(typeof(IAgentPlugin))
+{
+    public string RootPath { get; } = rootPath;
+}
+
+[MetadataAttribute, AttributeUsage(AttributeTargets.Method)]
+public sealed class PluginMethodAttribute(string httpMethod) : Attribute
+{
+    public string HttpMethod { get; } = httpMethod;
+}
