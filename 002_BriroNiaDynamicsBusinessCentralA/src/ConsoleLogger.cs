@@ -15,7 +15,7 @@ internal class ConsoleLogger : ILogger
 
     public void LogError(string message)
     {
-        LogConsole(LogId.ErrorMessage, LogLevel.Error, message);
+        LogConsole(LogId.GeneralError, LogLevel.Error, message);
     }
 
     private static readonly object errorLogLock = new();
@@ -23,7 +23,7 @@ internal class ConsoleLogger : ILogger
     public void LogException(Exception e)
     {
         var message = ExceptionDiagnostics.Describe(e);
-        LogConsole(LogId.ErrorException, LogLevel.Error, message);
+        LogConsole(LogId.ExceptionOccurred, LogLevel.Error, message);
 
         // Failure logging is secondary to returning a structured response;
         // an inaccessible log directory must not replace the real plugin error.
@@ -62,7 +62,7 @@ internal class ConsoleLogger : ILogger
 
     public void LogWarning(string message)
     {
-        LogConsole(LogId.WarningMessage, LogLevel.Warning, message);
+        LogConsole(LogId.GeneralWarning, LogLevel.Warning, message);
     }
     public void LogWarning(LogId id, string message)
     {
@@ -71,7 +71,7 @@ internal class ConsoleLogger : ILogger
 
     public void LogInformation(string message)
     {
-        LogConsole(LogId.InfoMessage, LogLevel.Information, message);
+        LogConsole(LogId.GeneralInformation, LogLevel.Information, message);
     }
 
     public void LogError(LogId id, string message)

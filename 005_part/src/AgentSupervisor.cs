@@ -151,7 +151,7 @@ public sealed class AgentSupervisor(SupervisorSettings settings, ILogger<AgentSu
             var zip = staging + ".zip";
             try
             {
-                using (var response = await http.GetAsync(new(baseUri, package.Archive), HttpCompletionOption.ResponseHeadersRead, token))
+                using (var response = await http.GetAsync(new Uri(baseUri, package.Archive), HttpCompletionOption.ResponseHeadersRead, token))
                 {
                     response.EnsureSuccessStatusCode();
                     await using var output = File.Create(zip);

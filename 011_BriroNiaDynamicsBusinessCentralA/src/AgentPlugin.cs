@@ -6,6 +6,14 @@ using System.Composition;
 
 namespace BriroNia.Dynamics.BusinessCentral.Agent.Common;
 
+/// <summary>
+/// The contract under which every plugin class is exported; the agent calls its [PluginMethod]
+/// methods by name.
+/// </summary>
+public interface IAgentPlugin
+{
+}
+
 [MetadataAttribute, AttributeUsage(AttributeTargets.Class)]
 public sealed class AgentPluginAttribute(string rootPath) : ExportAttribute(typeof(IAgentPlugin))
 {
