@@ -18,9 +18,9 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
     public class SFTPPlugin : IAgentPlugin
     {
         [PluginMethod("GET")]
-        public async void Upload(string targetName, string fileName)
+        public void Upload(string targetName, string fileName)
         {
-            await UploadFileToSFTP(targetName, fileName);
+            UploadFileToSFTP(targetName, fileName).Wait();
         }
 
         private static async Task<string> UploadFileToSFTP(string targetName, string fileName)
@@ -32,8 +32,8 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
             string password = _configuration.GetSection(targetName + ":Password").Value ?? "";
             string remotePath = _configuration.GetSection(targetName + ":DefaultPath").Value ?? "/";
             Console.WriteLine($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}] UploadFileToSFTP({targetName}, {fileName})");
-            using (var fileStream = new FileStream(new AzureBlobStorageLibrary().Download("\\bridge\\" + fileName), FileMode.Open))
-            using (var client = new SftpClient(new Renci.SshNet.ConnectionInfo(host, port, new AuthenticationMethod[] { new PasswordAuthenticationMethod(username, password) })))
+            using (var fileStream = new FileStream(new AzureBlobStorageLibrary().Download(Path.Combine("bridge", fileName)), FileMode.Open))
+            using (var client = new SftpClient(new Renci.SshNet.ConnectionInfo(host, int.Parse(port), username, new AuthenticationMethod[] { new PasswordAuthenticationMethod(username, password) })))
             {
                 client.Connect();
                 client.UploadFile(fileStream, "/" + remotePath + "/" + fileName);
@@ -77,7 +77,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
             if (string.IsNullOrEmpty(remotePath)) remotePath = defaultPath;
 
             Console.WriteLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] remotePath: " + remotePath);
-            using (var client = new SftpClient(new Renci.SshNet.ConnectionInfo(host, port, new AuthenticationMethod[] { new PasswordAuthenticationMethod(username, password) })))
+            using (var client = new SftpClient(new Renci.SshNet.ConnectionInfo(host, int.Parse(port), username, new AuthenticationMethod[] { new PasswordAuthenticationMethod(username, password) })))
             {
                 client.Connect();
 
@@ -121,7 +121,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
             if (string.IsNullOrEmpty(remotePath)) remotePath = defaultPath;
 
             Console.WriteLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] remotePath: " + remotePath);
-            using (var client = new SftpClient(new Renci.SshNet.ConnectionInfo(host, port, new AuthenticationMethod[] { new PasswordAuthenticationMethod(username, password) })))
+            using (var client = new SftpClient(new Renci.SshNet.ConnectionInfo(host, int.Parse(port), username, new AuthenticationMethod[] { new PasswordAuthenticationMethod(username, password) })))
             {
                 List<string> files = new List<string>();
                 client.Connect();

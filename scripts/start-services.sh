@@ -1,0 +1,57 @@
+#!/usr/bin/env bash
+# Installs what a fresh machine lacks and starts the local services the agent's plugins call:
+# Azurite (blob storage) on 127.0.0.1:10000 and an OpenSSH server on 127.0.0.1:2222 with the user
+# of SFTPServerSettings.json. It also lays out the KoSIT stand-in folder (stubs/kosit/build.sh).
+# State lives under .work/ in the project root. Run as root (apt-get, useradd).
+set -euo pipefail
+root="$(cd "$(dirname "$0")/.." && pwd)"
+work="$root/.work"
+mkdir -p "$work"
+
+need=()
+command -v sshd >/dev/null || [ -x /usr/sbin/sshd ] || need+=(openssh-server)
+command -v javac >/dev/null || need+=(openjdk-17-jdk-headless)
+[ -f /usr/share/java/Saxon-HE.jar ] || need+=(libsaxonhe-java)
+command -v zip >/dev/null || need+=(zip)
+command -v openssl >/dev/null || need+=(openssl)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+command -v azurite-blob >/dev/null || npm install -g --silent azurite@3.35.0 >/dev/null
+
+# Azurite, blob service only.
+if ! (exec 3<>/dev/tcp/127.0.0.1/10000) 2>/dev/null; then
+  mkdir -p "$work/azurite"
+  nohup azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$work/azurite" --skipApiVersionCheck \
+    > "$work/azurite.log" 2>&1 &
+fi
+
+# OpenSSH with its own config and host key, password login for the SFTP user.
+user=bcagent
+id "$user" >/dev/null 2>&1 || useradd -m -s /bin/bash "$user"
+echo "$user:bcagent-sftp" | chpasswd
+install -d -o "$user" -g "$user" "/home/$user/upload"
+if ! (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null; then
+  mkdir -p "$work/sshd" /run/sshd
+  [ -f "$work/sshd/host_key" ] || ssh-keygen -q -t ed25519 -N "" -f "$work/sshd/host_key"
+  cat > "$work/sshd/sshd_config" <<CONF
+ListenAddress 127.0.0.1
+Port 2222
+HostKey $work/sshd/host_key
+PidFile $work/sshd/sshd.pid
+PasswordAuthentication yes
+KbdInteractiveAuthentication no
+UsePAM no
+AllowUsers $user
+Subsystem sftp internal-sftp
+CONF
+  /usr/sbin/sshd -f "$work/sshd/sshd_config" -E "$work/sshd.log"
+fi
+
+bash "$root/stubs/kosit/build.sh" "$work/einvoice"
+
+for port in 10000 2222; do
+  for _ in $(seq 1 50); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done
+done
+echo "Services ready: Azurite 127.0.0.1:10000, sshd 127.0.0.1:2222; BCAGENT_EINVOICE_HOME=$work/einvoice"
