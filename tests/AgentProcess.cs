@@ -43,10 +43,10 @@ public sealed class AgentProcess : IDisposable
     public static AgentProcess Agent(IEnumerable<string> arguments, bool signals = true, Dictionary<string, string>? environment = null) =>
         new(Path.Combine(AgentDirectory, "BusinessCentralAgent"), AgentDirectory, arguments, signals, environment);
 
-    public static AgentProcess Local(out HttpClient client, params string[] more)
+    public static AgentProcess Local(out HttpClient client, string[]? more = null, Dictionary<string, string>? environment = null)
     {
         var port = FreePort();
-        var agent = Agent(["--local", "--listen", "http://127.0.0.1:" + port, .. more]);
+        var agent = Agent(["--local", "--listen", "http://127.0.0.1:" + port, .. more ?? []], environment: environment);
         agent.WaitForFile(agent.ReadyFile);
         client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/"), Timeout = TimeSpan.FromMinutes(3) };
         return agent;

@@ -123,7 +123,7 @@ public class AgentStartTests
         foreach (var name in new[] { "BriroNia.Dynamics.BusinessCentral.Agent.Plugins.BcAdmin.dll", "BriroNia.Dynamics.BusinessCentral.Agent.Common.dll" })
             File.Copy(Path.Combine(AgentProcess.AgentDirectory, "Plugins", name), Path.Combine(folder, name));
         File.WriteAllText(Path.Combine(folder, "Broken.dll"), "no assembly");
-        using var agent = AgentProcess.Local(out var client, "--plugins", folder);
+        using var agent = AgentProcess.Local(out var client, ["--plugins", folder]);
         Assert.Equal("Sync, x", client.GetStringAsync("BcAdmin/V1.0/app/Sync?AppPath=x").Result);
         Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("filesystem/V1.0/driveinfo/GetDrives").Result.StatusCode);
         Assert.Contains("[PlugionLoadError] Plugin konnte nicht geladen werden: Broken.dll", agent.Output);
