@@ -8,7 +8,7 @@ namespace BusinessCentralAgent.Tests;
 [Collection("agent")]
 public class StorageTests(LocalAgentFixture local)
 {
-    static readonly BlobContainerClient Container = CreateContainer();
+    readonly BlobContainerClient Container = CreateContainer();
     static readonly string Bridge = Path.Combine(AgentProcess.AgentDirectory, "Plugins", "AzureBlobStorage", "bridge");
 
     static BlobContainerClient CreateContainer()
