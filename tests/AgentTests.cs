@@ -63,6 +63,17 @@ public class LocalModeTests(LocalAgentFixture local)
         Assert.Equal("invalid_argument", error.GetProperty("code").GetString());
         Assert.Contains("Plugin errorId=" + error.GetProperty("errorId").GetString(), File.ReadAllText(Path.Combine(local.Agent.LogDirectory, "error.log")));
     }
+
+    [Fact]
+    public void ErrorLogKeepsOneBackupPastFiveMebibytes()
+    {
+        var log = Path.Combine(Directory.CreateDirectory(local.Agent.LogDirectory).FullName, "error.log");
+        File.WriteAllText(log, new string('x', 5 * 1024 * 1024 + 1));
+        local.Client.GetAsync("BcAdmin/V1.0/app/Sync").Wait();
+        Assert.Equal(5 * 1024 * 1024 + 1, new FileInfo(log + ".1").Length);
+        Assert.Contains("Plugin errorId=", File.ReadAllText(log));
+        Assert.True(new FileInfo(log).Length < 100_000);
+    }
 }
 
 public class AgentStartTests

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using Azure.Storage.Blobs;
+using BriroNia.Dynamics.BusinessCentral.Agent.AzureBlobStorage;
 
 namespace BusinessCentralAgent.Tests;
 
@@ -47,6 +48,26 @@ public class StorageTests(LocalAgentFixture local)
 
     [Fact]
     public void FileSystemBridgeUploadsAndDownloads() => UploadDownloadAndDownloadTo("filesystem/V1.0/bridge");
+
+    [Fact]
+    public void BlobLibraryUploadsAndDownloads()
+    {
+        // The library reads its settings from the parent of its assembly's folder, as beside the agent.
+        File.Copy(Path.Combine(AgentProcess.AgentDirectory, "AzureBlobStorageSettings.json"), Path.Combine(AppContext.BaseDirectory, "..", "AzureBlobStorageSettings.json"), true);
+        var library = new AzureBlobStorageLibrary();
+        var name = "library-" + Guid.NewGuid().ToString("N") + ".txt";
+        library.Upload(LocalFile(name, "library"));
+        var downloaded = library.Download(Path.Combine("bridge", name));
+        Assert.Equal(Path.Combine(AppContext.BaseDirectory, "AzureBlobStorage", "bridge", name), downloaded);
+        Assert.Equal("library", File.ReadAllText(downloaded));
+        Assert.False(Container.GetBlobClient(name).Exists().Value);
+
+        library.Upload(LocalFile(name, "again"));
+        var target = Path.Combine(Directory.CreateTempSubdirectory("to").FullName, name);
+        library.DownloadTo(target);
+        Assert.Equal("again", File.ReadAllText(target));
+        Assert.Throws<AggregateException>(() => library.DownloadTo(target + ".missing"));
+    }
 
     [Fact]
     public void AMissingBlobGivesAFailureAndTheAgentLives()
