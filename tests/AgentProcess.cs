@@ -52,9 +52,7 @@ public sealed class AgentProcess : IDisposable
         return agent;
     }
 
-    public bool HasExited => process.HasExited;
     public int ExitCode => process.ExitCode;
-    public int Id => process.Id;
 
     public void WaitForFile(string path, int seconds = 60)
     {

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
-using Azure.Storage.Blobs;
 
 namespace BusinessCentralAgent.Tests;
 
@@ -63,8 +62,7 @@ public class PrinterTests(LocalAgentFixture local, PrintServiceFixture printServ
     [Fact]
     public void PrintPdfPrintsFromBlobStorageAndCleansUp()
     {
-        var container = new BlobContainerClient("UseDevelopmentStorage=true", "bcagent");
-        container.CreateIfNotExists();
+        var container = StorageTests.CreateContainer();
         var name = "print-" + Guid.NewGuid().ToString("N") + ".pdf";
         container.GetBlobClient(name).Upload(new BinaryData(Pdf));
         var before = Jobs("Label Printer").Length;

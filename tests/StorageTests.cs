@@ -12,7 +12,7 @@ public class StorageTests(LocalAgentFixture local)
     readonly BlobContainerClient Container = CreateContainer();
     static readonly string Bridge = Path.Combine(AgentProcess.AgentDirectory, "Plugins", "AzureBlobStorage", "bridge");
 
-    static BlobContainerClient CreateContainer()
+    internal static BlobContainerClient CreateContainer()
     {
         var container = new BlobContainerClient("UseDevelopmentStorage=true", "bcagent");
         container.CreateIfNotExists();

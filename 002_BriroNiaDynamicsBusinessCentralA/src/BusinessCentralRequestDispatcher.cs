@@ -33,9 +33,10 @@ public static class BusinessCentralRequestDispatcher
         var plugins = LoadPlugins(Path.GetFullPath(pluginFolder), logger);
         return (path, httpMethod, queryString, body) =>
         {
-            var separator = path.Trim('/').LastIndexOf('/');
-            var rootPath = separator < 0 ? "" : path.Trim('/')[..separator];
-            var methodName = path.Trim('/')[(separator + 1)..];
+            var trimmed = path.Trim('/');
+            var separator = trimmed.LastIndexOf('/');
+            var rootPath = separator < 0 ? "" : trimmed[..separator];
+            var methodName = trimmed[(separator + 1)..];
             var plugin = plugins.FirstOrDefault(candidate => string.Equals(candidate.RootPath, rootPath, StringComparison.OrdinalIgnoreCase)).Plugin;
             var method = plugin?.GetType().GetMethods().FirstOrDefault(candidate => candidate.Name.Equals(methodName, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(candidate.GetCustomAttribute<PluginMethodAttribute>()?.HttpMethod, httpMethod, StringComparison.OrdinalIgnoreCase));
@@ -147,8 +148,7 @@ public static class BusinessCentralRequestDispatcher
         {
             try
             {
-                if (!References(file, contract)) continue;
-                var name = AssemblyName.GetAssemblyName(file);
+                if (PluginAssemblyName(file, contract) is not { } name) continue;
                 var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(loaded => AssemblyName.ReferenceMatchesDefinition(loaded.GetName(), name))
                     ?? AssemblyLoadContext.Default.LoadFromAssemblyPath(file);
                 using var container = new ContainerConfiguration().WithAssembly(assembly).CreateContainer();
@@ -166,11 +166,14 @@ public static class BusinessCentralRequestDispatcher
         return plugins;
     }
 
-    static bool References(string file, string? assemblyName)
+    /// <summary>The assembly's name when it references the plugin contract's assembly, read from its metadata without loading it.</summary>
+    static AssemblyName? PluginAssemblyName(string file, string? contractAssembly)
     {
         using var pe = new PEReader(File.OpenRead(file));
-        if (!pe.HasMetadata) return false;
+        if (!pe.HasMetadata) return null;
         var metadata = pe.GetMetadataReader();
-        return metadata.IsAssembly && metadata.AssemblyReferences.Any(handle => metadata.GetString(metadata.GetAssemblyReference(handle).Name) == assemblyName);
+        return metadata.IsAssembly && metadata.AssemblyReferences.Any(handle => metadata.GetString(metadata.GetAssemblyReference(handle).Name) == contractAssembly)
+            ? metadata.GetAssemblyDefinition().GetAssemblyName()
+            : null;
     }
 }
