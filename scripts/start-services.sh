@@ -54,4 +54,24 @@ bash "$root/stubs/kosit/build.sh" "$work/einvoice"
 for port in 10000 2222; do
   for _ in $(seq 1 50); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done
 done
+# The blob container named in the shipped settings, made once in Azurite's development account
+# (UseDevelopmentStorage=true) with a Shared Key request; an existing one is left as it is.
+python3 - "$root"/002_BriroNiaDynamicsBusinessCentralA/{AzureBlobStorage,PrinterPlugin}Settings.json <<'PY'
+import base64, hashlib, hmac, json, sys, urllib.error, urllib.request
+from email.utils import formatdate
+account = "devstoreaccount1"
+key = base64.b64decode("Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==")
+for name in sorted({json.load(open(path))["BlobStorage"]["ContainerName"] for path in sys.argv[1:]}):
+    headers = {"x-ms-date": formatdate(usegmt=True), "x-ms-version": "2021-08-06"}
+    signed = "PUT\n" + "\n" * 11 + "".join(f"{k}:{v}\n" for k, v in sorted(headers.items())) + f"/{account}/{account}/{name}\nrestype:container"
+    signature = base64.b64encode(hmac.new(key, signed.encode(), hashlib.sha256).digest()).decode()
+    headers["Authorization"] = f"SharedKey {account}:{signature}"
+    request = urllib.request.Request(f"http://127.0.0.1:10000/{account}/{name}?restype=container", None, headers, method="PUT")
+    try:
+        urllib.request.urlopen(request).close()
+        print(f"Blob container {name} created")
+    except urllib.error.HTTPError as error:
+        if error.code != 409: raise
+PY
+
 echo "Services ready: Azurite 127.0.0.1:10000, sshd 127.0.0.1:2222; BCAGENT_EINVOICE_HOME=$work/einvoice"

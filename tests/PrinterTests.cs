@@ -62,7 +62,7 @@ public class PrinterTests(LocalAgentFixture local, PrintServiceFixture printServ
     [Fact]
     public void PrintPdfPrintsFromBlobStorageAndCleansUp()
     {
-        var container = StorageTests.CreateContainer();
+        var container = StorageTests.Container;
         var name = "print-" + Guid.NewGuid().ToString("N") + ".pdf";
         container.GetBlobClient(name).Upload(new BinaryData(Pdf));
         var before = Jobs("Label Printer").Length;

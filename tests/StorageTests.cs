@@ -9,15 +9,9 @@ namespace BusinessCentralAgent.Tests;
 [Collection("agent")]
 public class StorageTests(LocalAgentFixture local)
 {
-    readonly BlobContainerClient Container = CreateContainer();
+    // scripts/start-services.sh creates the container; the tests only use it.
+    internal static readonly BlobContainerClient Container = new("UseDevelopmentStorage=true", "bcagent");
     static readonly string Bridge = Path.Combine(AgentProcess.AgentDirectory, "Plugins", "AzureBlobStorage", "bridge");
-
-    internal static BlobContainerClient CreateContainer()
-    {
-        var container = new BlobContainerClient("UseDevelopmentStorage=true", "bcagent");
-        container.CreateIfNotExists();
-        return container;
-    }
 
     static string LocalFile(string name, string text)
     {

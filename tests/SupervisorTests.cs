@@ -86,13 +86,13 @@ public class SupervisorTests
         var version1 = Path.Combine(root, "versions", first);
         Assert.Equal("{\"marker\":\"A\"}", File.ReadAllText(Path.Combine(version1, "Plugins", "SFTPServerSettings.json")));
 
-        // A newer release takes over and keeps the settings edited in the running version.
-        File.WriteAllText(Path.Combine(version1, "SFTPServerSettings.json"), "{\"marker\":\"B\"}");
+        // A newer release takes over and receives the settings kept in Root/settings.
+        File.WriteAllText(Path.Combine(root, "settings", "SFTPServerSettings.json"), "{\"marker\":\"S\"}");
         var second = Publish("1.1.0", zip => RealAgent(zip, "1.1.0"));
         Wait(() => Current.Contains(second), "second version", supervisor);
         var version2 = Path.Combine(root, "versions", second);
-        Assert.Equal("{\"marker\":\"B\"}", File.ReadAllText(Path.Combine(version2, "SFTPServerSettings.json")));
-        Assert.Equal("{\"marker\":\"B\"}", File.ReadAllText(Path.Combine(version2, "Plugins", "SFTPServerSettings.json")));
+        Assert.Equal("{\"marker\":\"S\"}", File.ReadAllText(Path.Combine(version2, "SFTPServerSettings.json")));
+        Assert.Equal("{\"marker\":\"S\"}", File.ReadAllText(Path.Combine(version2, "Plugins", "SFTPServerSettings.json")));
         Assert.Equal("Install, y", relay.GetStringAsync("BcAdmin/V1.0/app/Install?AppPath=y").Result);
         Assert.Single(Agents(root));
 

@@ -1,8 +1,7 @@
 /*
  * Keeps *Settings.json files in a shared settings folder under root and copies them into the new
- * agent and plugin directories. The active version named by current.json is searched before the
- * new directories, and its copy replaces the stored one, so settings edited in the running version
- * survive; otherwise a stored copy is kept and the first source found for a name wins.
+ * agent and plugin directories. A stored copy is never replaced, so the first source found for a
+ * name wins. The active version named by current.json is searched before the new directories.
  */
 using System.Text.Json;
 
@@ -16,7 +15,6 @@ public static class PluginSettings
         Directory.CreateDirectory(settings);
         var pointer = Path.Combine(root, "current.json");
         List<string> existing = [agentDirectory, pluginDirectory];
-        string? active = null;
         if (File.Exists(pointer))
         {
             using var document = JsonDocument.Parse(File.ReadAllText(pointer));
@@ -25,7 +23,7 @@ public static class PluginSettings
             // before it becomes a folder name under versions.
             if (activeHash?.Length != 64 || !activeHash.All(Uri.IsHexDigit))
                 throw new InvalidDataException("Installationszeiger ungueltig.");
-            active = Path.Combine(root, "versions", activeHash);
+            var active = Path.Combine(root, "versions", activeHash);
             // After both inserts the search order is the active version, its Plugins folder, the
             // agent directory, then the plugin directory.
             existing.Insert(0, Path.Combine(active, "Plugins"));
@@ -34,8 +32,8 @@ public static class PluginSettings
         foreach (var source in existing.Where(Directory.Exists).SelectMany(directory => Directory.GetFiles(directory, "*Settings.json")))
         {
             var target = Path.Combine(settings, Path.GetFileName(source));
-            if (!File.Exists(target) || Path.GetDirectoryName(source) == active)
-                File.Copy(source, target, true);
+            if (!File.Exists(target))
+                File.Copy(source, target, false);
         }
         // Every stored file overwrites the copy in both target directories, including files that
         // were stored before this run.
