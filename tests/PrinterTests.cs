@@ -62,15 +62,14 @@ public class PrinterTests(LocalAgentFixture local, PrintServiceFixture printServ
     [Fact]
     public void PrintPdfPrintsFromBlobStorageAndCleansUp()
     {
-        var container = StorageTests.Container;
         var name = "print-" + Guid.NewGuid().ToString("N") + ".pdf";
-        container.GetBlobClient(name).Upload(new BinaryData(Pdf));
+        StorageTests.Container.GetBlobClient(name).Upload(new BinaryData(Pdf));
         var before = Jobs("Label Printer").Length;
         Assert.Equal("Print job submitted successfully.", local.Get($"printer/V1.0/print/PrintPdf?FilePath=in/{name}&PrinterName=Label%20Printer"));
         Assert.Equal(before + 1, Jobs("Label Printer").Length);
         Assert.Equal(Pdf, File.ReadAllBytes(Jobs("Label Printer").OrderBy(File.GetLastWriteTimeUtc).Last()));
-        Assert.False(container.GetBlobClient(name).Exists().Value);
-        Assert.False(File.Exists(Path.Combine(AgentProcess.AgentDirectory, "Plugins", "AzureBlobStorage", "bridge", name)));
+        Assert.False(StorageTests.Container.GetBlobClient(name).Exists().Value);
+        Assert.False(File.Exists(Path.Combine(StorageTests.Bridge, name)));
 
         var missing = local.Client.GetAsync("printer/V1.0/print/PrintPdf?FilePath=absent.pdf&PrinterName=Label%20Printer").Result;
         Assert.Equal(HttpStatusCode.BadGateway, missing.StatusCode);

@@ -11,7 +11,7 @@ public class StorageTests(LocalAgentFixture local)
 {
     // scripts/start-services.sh creates the container; the tests only use it.
     internal static readonly BlobContainerClient Container = new("UseDevelopmentStorage=true", "bcagent");
-    static readonly string Bridge = Path.Combine(AgentProcess.AgentDirectory, "Plugins", "AzureBlobStorage", "bridge");
+    internal static readonly string Bridge = Path.Combine(AgentProcess.AgentDirectory, "Plugins", "AzureBlobStorage", "bridge");
 
     static string LocalFile(string name, string text)
     {

@@ -14,14 +14,11 @@ public abstract class TokenProvider
     {
         if (string.IsNullOrEmpty(keyName) || string.IsNullOrEmpty(sharedAccessKey))
             throw new ArgumentException("keyName and sharedAccessKey are required.");
-        return new SharedAccessSignatureTokenProvider(keyName, sharedAccessKey);
+        return new SharedAccessSignatureTokenProvider();
     }
 
-    sealed class SharedAccessSignatureTokenProvider(string keyName, string sharedAccessKey) : TokenProvider
-    {
-        public string KeyName { get; } = keyName;
-        public string SharedAccessKey { get; } = sharedAccessKey;
-    }
+    // Nothing signs here: the stand-in relay takes no token.
+    sealed class SharedAccessSignatureTokenProvider : TokenProvider;
 }
 
 public class HybridConnectionListener(Uri address, TokenProvider tokenProvider)
@@ -101,7 +98,6 @@ public sealed class RelayedHttpListenerRequest
 public sealed class RelayedHttpListenerResponse(HttpListenerResponse response)
 {
     public HttpStatusCode StatusCode { get => (HttpStatusCode)response.StatusCode; set => response.StatusCode = (int)value; }
-    public string StatusDescription { get => response.StatusDescription; set => response.StatusDescription = value; }
     public WebHeaderCollection Headers => response.Headers;
     public Stream OutputStream => response.OutputStream;
 
