@@ -47,6 +47,10 @@ public class LocalModeTests(LocalAgentFixture local)
         var stored = local.Get("web/V1.0/http/Download?Uri=" + Uri.EscapeDataString(local.Client.BaseAddress + "health"));
         Assert.Equal(Path.Combine(AgentProcess.AgentDirectory, "Plugins", "WebDownload", "health"), stored);
         Assert.Contains("ready", File.ReadAllText(stored));
+        // The query string stays out of the file name, and a path ending in a slash stores index.html.
+        Assert.Equal(stored, local.Get("web/V1.0/http/Download?Uri=" + Uri.EscapeDataString(local.Client.BaseAddress + "health?probe=1")));
+        var index = local.Get("web/V1.0/http/Download?Uri=" + Uri.EscapeDataString(local.Client.BaseAddress + "health/"));
+        Assert.Equal(Path.Combine(AgentProcess.AgentDirectory, "Plugins", "WebDownload", "index.html"), index);
     }
 
     [Fact]

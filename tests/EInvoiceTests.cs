@@ -51,10 +51,11 @@ public class EInvoiceTests(LocalAgentFixture local)
     }
 
     [Fact]
-    public void ValidateAnswersNotApplicableForNoInvoiceAndErrorWithoutComponents()
+    public void ValidateAnswersNotApplicableForNoInvoiceAndErrorForACorruptZipOrWithoutComponents()
     {
         Assert.Equal("notApplicable", Validate("<order xmlns=\"urn:example\"/>"u8.ToArray()).GetProperty("status").GetString());
         Assert.Equal("notApplicable", Validate(Pdf("<order/>", associatedFiles: false)).GetProperty("status").GetString());
+        Assert.Equal("error", Validate("PK\x03\x04 not a zip"u8.ToArray()).GetProperty("status").GetString());
 
         using var agent = AgentProcess.Local(out var client, environment: new() { ["BCAGENT_EINVOICE_HOME"] = Path.Combine(Path.GetTempPath(), "no-einvoice-" + Guid.NewGuid().ToString("N")) });
         Assert.Equal("error", Call(client, "Validate", Encoding.UTF8.GetBytes(Ubl)).GetProperty("status").GetString());

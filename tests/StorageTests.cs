@@ -41,7 +41,14 @@ public class StorageTests(LocalAgentFixture local)
     public void BlobStoragePluginUploadsAndDownloads() => UploadDownloadAndDownloadTo("azblobstorage/V1.0/bridge");
 
     [Fact]
-    public void FileSystemBridgeUploadsAndDownloads() => UploadDownloadAndDownloadTo("filesystem/V1.0/bridge");
+    public void FileSystemBridgeUploadsAndDownloads()
+    {
+        UploadDownloadAndDownloadTo("filesystem/V1.0/bridge");
+        // The bridge does not overwrite: a second upload of the same name answers the failure.
+        var upload = "filesystem/V1.0/bridge/Upload?fileName=" + Uri.EscapeDataString(LocalFile("bridge-" + Guid.NewGuid().ToString("N") + ".txt", "once"));
+        local.Get(upload);
+        Assert.Equal(HttpStatusCode.InternalServerError, local.Client.GetAsync(upload).Result.StatusCode);
+    }
 
     [Fact]
     public void BlobLibraryUploadsAndDownloads()

@@ -115,9 +115,15 @@ public class SupervisorTests
         Wait(() => supervisor.Output.Contains("Update nicht aktiviert: InvalidDataException"), "bad signature", supervisor);
         Assert.Contains(second, Current);
 
-        // A killed agent is started again.
+        // A killed agent is started again; a restart that fails is tried again at the next poll.
+        var executable = Path.Combine(version2, "BusinessCentralAgent");
+        File.Move(executable, executable + ".kept");
+        File.WriteAllText(executable, "#!/bin/sh\nexit 3\n");
+        File.SetUnixFileMode(executable, (UnixFileMode)Convert.ToInt32("755", 8));
         var killed = Agents(root).Single();
         killed.Kill();
+        Wait(() => supervisor.Output.Contains("Agent-Neustart fehlgeschlagen"), "failed restart", supervisor);
+        File.Move(executable + ".kept", executable, true);
         Wait(() => Agents(root).Any(agent => agent.Id != killed.Id), "restart", supervisor);
         Wait(() => { try { return relay.GetStringAsync("BcAdmin/V1.0/app/Sync?AppPath=r").Result == "Sync, r"; } catch { return false; } }, "restarted agent", supervisor);
 

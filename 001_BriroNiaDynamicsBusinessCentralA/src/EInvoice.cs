@@ -99,7 +99,7 @@ public sealed class EInvoice : IAgentPlugin
         {
             return Diagnostic("notApplicable", exception.Message);
         }
-        catch (Exception exception) when (exception is IOException or XmlException or InvalidOperationException or ArgumentException or TimeoutException)
+        catch (Exception exception) when (exception is IOException or InvalidDataException or XmlException or InvalidOperationException or ArgumentException or TimeoutException)
         {
             return Diagnostic("error", exception.Message);
         }

@@ -16,7 +16,10 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.Web
             var directoryName = "WebDownload";
             var dirInfo = new DirectoryInfo(location);
             dirInfo.CreateSubdirectory(directoryName);
-            string filePath = Path.Combine(Path.Combine(location, directoryName), Path.GetFileName(Uri));
+            // The name comes from the URL's path alone, so a query string is left out and a path
+            // ending in a slash stores index.html.
+            var fileName = Path.GetFileName(new System.Uri(Uri).AbsolutePath);
+            string filePath = Path.Combine(Path.Combine(location, directoryName), fileName == "" ? "index.html" : fileName);
 
             var downloadResult = WebDownloadFileAsync(Uri, filePath);
             downloadResult.Wait();

@@ -106,10 +106,14 @@ public sealed class AgentSupervisor(SupervisorSettings settings, ILogger<AgentSu
                 }
                 catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { return; }
                 catch (Exception error) { logger.LogWarning("Update nicht aktiviert: {Reason}.", error.GetType().Name); }
-                if (child is not null && child.HasExited)
+                if (child is null ? current is not null : child.HasExited)
                 {
+                    // A restart that fails leaves no child, and the next poll tries it again.
                     logger.LogWarning("Agent-Prozess beendet; die zuletzt aktivierte Version wird neu gestartet.");
-                    child.Dispose(); child = current is null ? null : await StartChecked(current, stoppingToken);
+                    child?.Dispose(); child = null;
+                    try { if (current is not null) child = await StartChecked(current, stoppingToken); }
+                    catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { return; }
+                    catch (Exception error) { logger.LogWarning("Agent-Neustart fehlgeschlagen: {Reason}.", error.GetType().Name); }
                 }
                 var delay = Task.Delay(TimeSpan.FromSeconds(settings.PollSeconds), stoppingToken);
                 // Waiting on the child's exit as well lets a crash trigger a restart without

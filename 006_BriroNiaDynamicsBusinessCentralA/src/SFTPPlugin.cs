@@ -92,7 +92,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
                 }
                 else
                 {
-                    downloadedFiles.Add(DownloadAndCopyToDestination(client, workDir, downloadToPath, System.IO.Path.Combine(remotePath, fileName)));
+                    downloadedFiles.Add(DownloadAndCopyToDestination(client, workDir, downloadToPath, remotePath.TrimEnd('/') + "/" + fileName));
                 }
                 client.Disconnect();
                 client.Dispose();
@@ -162,7 +162,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
 
         private static string DownloadAndCopyToDestination(SftpClient client, string workDir, string downloadToPath, string remoteFile)
         {
-            bool isFullPath = downloadToPath == Path.GetFullPath(downloadToPath);
+            bool isFullPath = downloadToPath != "" && downloadToPath == Path.GetFullPath(downloadToPath);
 
             string tempDir = System.IO.Path.Combine(workDir, "temp");
             string localStorageDir = System.IO.Path.Combine(workDir, "localstorage");
@@ -192,7 +192,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
             Console.WriteLine("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] Create tempfile " + tempFileName);
 
             Directory.CreateDirectory(Path.GetDirectoryName(tempFileName)!);
-            var fileStream = System.IO.File.OpenWrite(tempFileName);
+            using var fileStream = System.IO.File.OpenWrite(tempFileName);
 
             Console.WriteLine($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}] Try download of {currFileName} from {currFilePath}");
             client.DownloadFile(remoteFile ?? "", fileStream);

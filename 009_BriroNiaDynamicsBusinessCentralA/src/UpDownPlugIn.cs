@@ -24,7 +24,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
             }
             catch
             {
-
+                throw;
             }
         }
 

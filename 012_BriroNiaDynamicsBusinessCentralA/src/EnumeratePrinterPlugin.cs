@@ -24,10 +24,10 @@ public class EnumeratePrinterPlugin : IAgentPlugin
     public string GetPrinterNames()
     {
         var printerListUrl = new System.Uri($"http://localhost:7000/printers/list");
-        var client = new HttpClient();
+        using var client = new HttpClient();
         // This blocks on the request, and a refused connection throws here instead of reaching the
         // status check.
-        var response = client.GetAsync(printerListUrl).Result;  // Get the response synchronously
+        using var response = client.GetAsync(printerListUrl).Result;  // Get the response synchronously
 
         if (response.IsSuccessStatusCode) // Check if the response is successful
         {
@@ -44,10 +44,12 @@ public class EnumeratePrinterPlugin : IAgentPlugin
     [PluginMethod("GET")]
     public string GetPrinterProperties(string PrinterName)
     {
-        ManagementObjectSearcher searcher = new("Select * from Win32_Printer");
+        using ManagementObjectSearcher searcher = new("Select * from Win32_Printer");
+        using var printers = searcher.Get();
 
-        foreach (ManagementObject printer in searcher.Get())
+        foreach (ManagementObject printer in printers)
         {
+            using var current = printer;
             // get the properties
             PropertyDataCollection properties = printer.Properties;
 

@@ -10,8 +10,10 @@ using System.Text.RegularExpressions;
 
 namespace System.Management;
 
-public class ManagementObjectSearcher(string queryString)
+public class ManagementObjectSearcher(string queryString) : IDisposable
 {
+    public void Dispose() { }
+
     public ManagementObjectCollection Get()
     {
         var match = Regex.Match(queryString, @"^\s*select\s+\*\s+from\s+(\w+)\s*$", RegexOptions.IgnoreCase);
@@ -33,13 +35,15 @@ public class ManagementObjectSearcher(string queryString)
 
 public class ManagementException(string message) : SystemException(message);
 
-public class ManagementObjectCollection(List<ManagementObject> objects) : IEnumerable
+public class ManagementObjectCollection(List<ManagementObject> objects) : IEnumerable, IDisposable
 {
+    public void Dispose() { }
     public IEnumerator GetEnumerator() => objects.GetEnumerator();
 }
 
-public class ManagementBaseObject(Dictionary<string, object> values)
+public class ManagementBaseObject(Dictionary<string, object> values) : IDisposable
 {
+    public void Dispose() { }
     public PropertyDataCollection Properties { get; } = new(values.Select(value => new PropertyData(value.Key, value.Value)).ToList());
 }
 
