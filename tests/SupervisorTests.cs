@@ -12,6 +12,8 @@ public class SupervisorTests
     readonly string releases = Directory.CreateTempSubdirectory("releases").FullName;
     readonly string work = Directory.CreateTempSubdirectory("supervisor").FullName;
     readonly RSA key = RSA.Create(3072);
+    /// <summary>An agent executable that exits before it gets ready.</summary>
+    const string NeverReadyAgent = "#!/bin/sh\nexit 3\n";
 
     string Publish(string version, Action<ZipArchive> content, bool badSignature = false)
     {
@@ -102,7 +104,7 @@ public class SupervisorTests
             var entry = zip.CreateEntry("BusinessCentralAgent");
             entry.ExternalAttributes = Convert.ToInt32("100755", 8) << 16;
             using var writer = new StreamWriter(entry.Open());
-            writer.Write("#!/bin/sh\nexit 3\n");
+            writer.Write(NeverReadyAgent);
         });
         Wait(() => supervisor.Output.Contains("Bisherige Version wiederhergestellt"), "rollback", supervisor);
         Thread.Sleep(3000);
@@ -118,7 +120,7 @@ public class SupervisorTests
         // A killed agent is started again; a restart that fails is tried again at the next poll.
         var executable = Path.Combine(version2, "BusinessCentralAgent");
         File.Move(executable, executable + ".kept");
-        File.WriteAllText(executable, "#!/bin/sh\nexit 3\n");
+        File.WriteAllText(executable, NeverReadyAgent);
         File.SetUnixFileMode(executable, (UnixFileMode)Convert.ToInt32("755", 8));
         var killed = Agents(root).Single();
         killed.Kill();
