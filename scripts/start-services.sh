@@ -56,7 +56,7 @@ for port in 10000 2222; do
 done
 # The blob container named in the shipped settings, made once in Azurite's development account
 # (UseDevelopmentStorage=true) with a Shared Key request; an existing one is left as it is.
-python3 - "$root"/002_BriroNiaDynamicsBusinessCentralA/{AzureBlobStorage,PrinterPlugin}Settings.json <<'PY'
+python3 - "$root"/src/BusinessCentralAgent/{AzureBlobStorage,PrinterPlugin}Settings.json <<'PY'
 import base64, hashlib, hmac, json, sys, urllib.error, urllib.request
 from email.utils import formatdate
 account = "devstoreaccount1"

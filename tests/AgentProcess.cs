@@ -10,7 +10,7 @@ public sealed class AgentProcess : IDisposable
 {
     public static readonly string Root = FindRoot();
     static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-    public static readonly string AgentDirectory = Path.Combine(Root, "002_BriroNiaDynamicsBusinessCentralA", "bin", Configuration, "net10.0");
+    public static readonly string AgentDirectory = Path.Combine(Root, "src", "BusinessCentralAgent", "bin", Configuration, "net10.0");
     public static readonly string EInvoiceHome = Path.Combine(Root, ".work", "einvoice");
 
     readonly Process process;

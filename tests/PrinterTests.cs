@@ -12,7 +12,7 @@ public sealed class PrintServiceFixture : IDisposable
 
     public PrintServiceFixture()
     {
-        var directory = AgentProcess.AgentDirectory.Replace("002_BriroNiaDynamicsBusinessCentralA", Path.Combine("stubs", "PrintService"));
+        var directory = AgentProcess.AgentDirectory.Replace(Path.Combine("src", "BusinessCentralAgent"), Path.Combine("stubs", "PrintService"));
         service = new(Path.Combine(directory, "PrintServiceStandIn"), directory, ["--printers", "Office Printer;Label Printer", "--spool", Spool], signals: false);
         using var client = new HttpClient();
         for (var tries = 0; ; tries++)

@@ -78,7 +78,7 @@ public class SupervisorTests
         }));
         var first = Publish("1.0.0", zip => RealAgent(zip, "1.0.0"));
         using var server = new AgentProcess("python3", releases, ["-m", "http.server", port.ToString(), "--bind", "127.0.0.1"], signals: false);
-        var supervisorDirectory = AgentProcess.AgentDirectory.Replace("002_BriroNiaDynamicsBusinessCentralA", "005_part");
+        var supervisorDirectory = AgentProcess.AgentDirectory.Replace(Path.Combine("src", "BusinessCentralAgent"), Path.Combine("src", "BriroNia.Dynamics.BusinessCentral.Agent.Supervisor"));
         using var supervisor = new AgentProcess(Path.Combine(supervisorDirectory, "BusinessCentralAgentSupervisor"), supervisorDirectory, ["--settings", Path.Combine(work, "supervisor.json")], signals: false);
         using var relay = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{relayPort}/hc/") };
 
