@@ -141,6 +141,6 @@ public class AgentStartTests
         using var agent = AgentProcess.Local(out var client, ["--plugins", folder]);
         Assert.Equal("Sync, x", client.GetStringAsync("BcAdmin/V1.0/app/Sync?AppPath=x").Result);
         Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("filesystem/V1.0/driveinfo/GetDrives").Result.StatusCode);
-        Assert.Contains("[PlugionLoadError] Plugin konnte nicht geladen werden: Broken.dll", agent.Output);
+        Assert.Contains("[PluginLoadError] Plugin konnte nicht geladen werden: Broken.dll", agent.Output);
     }
 }

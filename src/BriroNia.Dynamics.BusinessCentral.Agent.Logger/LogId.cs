@@ -31,7 +31,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Logger
         // Plugin Loading and Execution
         PluginLoad = 20,
         PluginMethodNotFound = 21,
-        PlugionLoadError = 22,
+        PluginLoadError = 22,
 
         // Exception Handling
         ExceptionOccurred = 30,

@@ -160,7 +160,7 @@ public static class BusinessCentralRequestDispatcher
             }
             catch (Exception exception)
             {
-                logger.LogError(LogId.PlugionLoadError, "Plugin konnte nicht geladen werden: " + Path.GetFileName(file) + Environment.NewLine + ExceptionDiagnostics.Describe(exception));
+                logger.LogError(LogId.PluginLoadError, "Plugin konnte nicht geladen werden: " + Path.GetFileName(file) + Environment.NewLine + ExceptionDiagnostics.Describe(exception));
             }
         }
         return plugins;
