@@ -54,7 +54,7 @@ public sealed class AgentSupervisor(SupervisorSettings settings, ILogger<AgentSu
     private string stopPath = "";
     private string? blockedHash;
     private string Pointer => Path.Combine(settings.Root, "current.json");
-    private static string platform => OperatingSystem.IsWindows() ? "win-x64" : "linux-x64";
+    private static string Platform => OperatingSystem.IsWindows() ? "win-x64" : "linux-x64";
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -138,7 +138,7 @@ public sealed class AgentSupervisor(SupervisorSettings settings, ILogger<AgentSu
         var release = ReleaseProtocol.Verify(manifest, signature, await File.ReadAllTextAsync(settings.PublicKeyFile, token));
         // Without an installed version, any verified release is accepted.
         if (current is not null && !ReleaseProtocol.IsNewer(release.Version, current.Version)) return null;
-        if (!release.Packages.TryGetValue(platform, out var package))
+        if (!release.Packages.TryGetValue(Platform, out var package))
             throw new InvalidDataException("Release hat kein passendes Plattformpaket.");
         if (package.Sha256 == blockedHash) return null;
         var versions = Path.Combine(settings.Root, "versions");
@@ -165,7 +165,7 @@ public sealed class AgentSupervisor(SupervisorSettings settings, ILogger<AgentSu
                     {
                         // The limit is checked before writing, so at most 512 MiB ever reaches
                         // disk.
-                        if (output.Length + read > 512L * 1024 * 1024) throw new InvalidDataException("Update-Paket zu gross.");
+                        if (output.Length + read > ReleaseProtocol.MaximumArchiveBytes) throw new InvalidDataException("Update-Paket zu gross.");
                         await output.WriteAsync(buffer.AsMemory(0, read), token);
                     }
                 }
