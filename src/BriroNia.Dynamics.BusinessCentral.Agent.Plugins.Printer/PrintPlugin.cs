@@ -85,10 +85,10 @@ public class PrintPlugin : IAgentPlugin
         var dirInfo = new DirectoryInfo(location);
         dirInfo.CreateSubdirectory(relativeDirPath);
 
-        var relativePath = Path.Combine(location, relativeDirPath);
+        var downloadDirectory = Path.Combine(location, relativeDirPath);
         // Only the file-name part of FilePath is kept, so "in/inv-7.pdf" becomes bridge/inv-7.pdf,
         // and DownloadPdf reuses that name as the blob name.
-        var downloadedFile = Path.Combine(relativePath, Path.GetFileName(FilePath));
+        var downloadedFile = Path.Combine(downloadDirectory, Path.GetFileName(FilePath));
         try
         {
             // GetResult rethrows the original exception rather than an AggregateException, which
@@ -97,10 +97,9 @@ public class PrintPlugin : IAgentPlugin
         }
         catch (Exception exception)
         {
-            if (exception is RequestFailedException)
+            if (exception is RequestFailedException storageFailure)
             {
-                var storageStatus = ((RequestFailedException)exception).Status;
-                throw new PluginOperationException("print_storage_failed", "Der PDF-Druckspeicher meldet einen Fehler (HTTP " + storageStatus + "). Dokument und Blob-Einrichtung pruefen.", 502, exception);
+                throw new PluginOperationException("print_storage_failed", "Der PDF-Druckspeicher meldet einen Fehler (HTTP " + storageFailure.Status + "). Dokument und Blob-Einrichtung pruefen.", 502, exception);
             }
             // Other failures, such as a missing settings file, propagate unchanged.
             throw;
@@ -138,11 +137,11 @@ public class PrintPlugin : IAgentPlugin
     /// <summary>
     /// Download the file from Azure Blob Storage to a local file
     /// </summary>
-    public static async Task DownloadPdf(string FilePath)
+    public static async Task DownloadPdf(string filePath)
     {
         var location = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         // Retrieve the fileName from the path
-        string fileName = System.IO.Path.GetFileName(FilePath);
+        string fileName = System.IO.Path.GetFileName(filePath);
         IConfigurationRoot config;
 
         // The settings file is read from one folder above the assembly directory.
@@ -161,7 +160,7 @@ public class PrintPlugin : IAgentPlugin
         // The blob is named by the local file name, so any folder part given by the caller never
         // reaches storage.
         var blobClient = containerClient.GetBlobClient(fileName);
-        await DownloadBlobToFileAsync(blobClient, FilePath);
+        await DownloadBlobToFileAsync(blobClient, filePath);
     }
 
     private static async Task DeletePrintedPdf(string filePath)
