@@ -34,7 +34,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
             return;
          }
 
-         // get filename fo file path
+         // get filename of file path
          string fileName = Path.GetFileName(filePath);
 
          var config = new ConfigurationBuilder()
@@ -47,16 +47,16 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
          // read container name from JSON
          string containerName = config.GetSection("BlobStorage:ContainerName").Value;
 
-         // create blob client
-         BlobServiceClient blobClient = new BlobServiceClient(connectionString);
+         // create blob service client
+         BlobServiceClient blobServiceClient = new BlobServiceClient(connectionString);
 
-         // 5. Create a client that we can use to manage blob containers
-         BlobContainerClient containerClient = blobClient.GetBlobContainerClient(containerName);
+         // Create a client that we can use to manage blob containers
+         BlobContainerClient containerClient = blobServiceClient.GetBlobContainerClient(containerName);
 
-         // 6. Create a client that represents our destination blob  
+         // Create a client that represents our destination blob  
          BlobClient destinationBlobClient = containerClient.GetBlobClient(fileName);
 
-         // 7. Upload the local file, overwriting an existing blob
+         // Upload the local file, overwriting an existing blob
          await destinationBlobClient.UploadAsync(filePath, true);
       }
 
@@ -95,12 +95,11 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
 
          string fileName = Path.GetFileName(localFilePath);
 
-         string filePath = localFilePath;
-         DownloadFromBlobStorage(filePath).Wait();
+         DownloadFromBlobStorage(localFilePath).Wait();
 
-         if (File.Exists(filePath))
+         if (File.Exists(localFilePath))
          {
-            Console.WriteLine($"Downloaded: {filePath}");
+            Console.WriteLine($"Downloaded: {localFilePath}");
          }
          else
          {
@@ -108,9 +107,9 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
          }
       }
 
-      private async static Task DownloadFromBlobStorage(string FilePath)
+      private async static Task DownloadFromBlobStorage(string filePath)
       {
-         string fileName = Path.GetFileName(FilePath);
+         string fileName = Path.GetFileName(filePath);
 
          var config = new ConfigurationBuilder()
              .SetBasePath(Directory.GetParent(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)).ToString())
@@ -122,16 +121,16 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
          // read container name from JSON
          string containerName = config.GetSection("BlobStorage:ContainerName").Value;
 
-         // create blob client
-         BlobServiceClient blobClient = new BlobServiceClient(connectionString);
+         // create blob service client
+         BlobServiceClient blobServiceClient = new BlobServiceClient(connectionString);
 
          // create container client
-         BlobContainerClient containerClient = blobClient.GetBlobContainerClient(containerName);
+         BlobContainerClient containerClient = blobServiceClient.GetBlobContainerClient(containerName);
 
          // create blob client
          BlobClient destinationBlobClient = containerClient.GetBlobClient(fileName);
 
-         await DownloadBlobToFileAsync(destinationBlobClient, FilePath);
+         await DownloadBlobToFileAsync(destinationBlobClient, filePath);
 
          await DeleteIfExistsAsync(destinationBlobClient);
       }
