@@ -18,14 +18,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
         [PluginMethod("GET")]
         public void Upload(string fileName)
         {
-            try
-            {
-                UploadToBlobStorage(fileName).Wait();
-            }
-            catch
-            {
-                throw;
-            }
+            UploadToBlobStorage(fileName).Wait();
         }
 
         static async Task UploadToBlobStorage(string filePath)
@@ -114,9 +107,9 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
             }
         }
 
-        private static async Task DownloadFromBlobStorage(string FilePath)
+        private static async Task DownloadFromBlobStorage(string filePath)
         {
-            string fileName = Path.GetFileName(FilePath);
+            string fileName = Path.GetFileName(filePath);
 
 
             var builder = new ConfigurationBuilder()
@@ -130,7 +123,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
             BlobContainerClient containerClient = blobServiceClient.GetBlobContainerClient(containerName);
             var blobClient = containerClient.GetBlobClient(fileName);
 
-            await DownloadBlobToFileAsync(blobClient, FilePath);
+            await DownloadBlobToFileAsync(blobClient, filePath);
             await DeleteIfExistsAsync(blobClient);
         }
 
@@ -141,7 +134,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.FileSystem
 
         private static async Task DeleteIfExistsAsync(BlobClient blobClient)
         {
-            var deleted = await blobClient.DeleteIfExistsAsync(DeleteSnapshotsOption.None);
+            await blobClient.DeleteIfExistsAsync(DeleteSnapshotsOption.None);
         }
     }
 }
