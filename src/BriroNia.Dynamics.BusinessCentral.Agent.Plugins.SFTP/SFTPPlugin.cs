@@ -25,12 +25,12 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
 
         private static async Task<string> UploadFileToSFTP(string targetName, string fileName)
         {
-            var _configuration = new ConfigurationBuilder().SetBasePath(Directory.GetParent(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!)!.ToString()).AddJsonFile(@"SFTPServerSettings.json").Build();
-            string host = _configuration.GetSection(targetName + ":Address").Value ?? "localhost";
-            string port = _configuration.GetSection(targetName + ":Port").Value ?? "21";
-            string username = _configuration.GetSection(targetName + ":Username").Value ?? "";
-            string password = _configuration.GetSection(targetName + ":Password").Value ?? "";
-            string remotePath = _configuration.GetSection(targetName + ":DefaultPath").Value ?? "/";
+            var configuration = new ConfigurationBuilder().SetBasePath(Directory.GetParent(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!)!.ToString()).AddJsonFile(@"SFTPServerSettings.json").Build();
+            string host = configuration.GetSection(targetName + ":Address").Value ?? "localhost";
+            string port = configuration.GetSection(targetName + ":Port").Value ?? "21";
+            string username = configuration.GetSection(targetName + ":Username").Value ?? "";
+            string password = configuration.GetSection(targetName + ":Password").Value ?? "";
+            string remotePath = configuration.GetSection(targetName + ":DefaultPath").Value ?? "/";
             Console.WriteLine($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}] UploadFileToSFTP({targetName}, {fileName})");
             using (var fileStream = new FileStream(new AzureBlobStorageLibrary().Download(Path.Combine("bridge", fileName)), FileMode.Open))
             using (var client = new SftpClient(new Renci.SshNet.ConnectionInfo(host, int.Parse(port), username, new AuthenticationMethod[] { new PasswordAuthenticationMethod(username, password) })))
@@ -67,12 +67,12 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
 
             string workDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? System.IO.Path.GetTempPath();
 
-            var _configuration = new ConfigurationBuilder().SetBasePath(Directory.GetParent(workDir)!.ToString()).AddJsonFile(@"SFTPServerSettings.json").Build();
-            string host = _configuration.GetSection(targetName + ":Address").Value ?? "localhost";
-            string port = _configuration.GetSection(targetName + ":Port").Value ?? "21";
-            string username = _configuration.GetSection(targetName + ":Username").Value ?? "";
-            string password = _configuration.GetSection(targetName + ":Password").Value ?? "";
-            string defaultPath = _configuration.GetSection(targetName + ":DefaultPath").Value ?? "/";
+            var configuration = new ConfigurationBuilder().SetBasePath(Directory.GetParent(workDir)!.ToString()).AddJsonFile(@"SFTPServerSettings.json").Build();
+            string host = configuration.GetSection(targetName + ":Address").Value ?? "localhost";
+            string port = configuration.GetSection(targetName + ":Port").Value ?? "21";
+            string username = configuration.GetSection(targetName + ":Username").Value ?? "";
+            string password = configuration.GetSection(targetName + ":Password").Value ?? "";
+            string defaultPath = configuration.GetSection(targetName + ":DefaultPath").Value ?? "/";
 
             if (string.IsNullOrEmpty(remotePath)) remotePath = defaultPath;
 
@@ -97,9 +97,9 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
                 client.Disconnect();
                 client.Dispose();
 
-                string files2 = string.Join(';', downloadedFiles);
-                if (files2.EndsWith(';')) files2 = files2[..^1];
-                return files2;
+                string fileList = string.Join(';', downloadedFiles);
+                if (fileList.EndsWith(';')) fileList = fileList[..^1];
+                return fileList;
             }
         }
 
@@ -107,16 +107,16 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
         {
             Console.WriteLine($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}] GetFileListFromSFTP({targetName},{remotePath})");
 
-            List<string> downloadedFiles = new List<string>();
+            List<string> listedFiles = new List<string>();
 
             string workDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? System.IO.Path.GetTempPath();
 
-            var _configuration = new ConfigurationBuilder().SetBasePath(Directory.GetParent(workDir)!.ToString()).AddJsonFile(@"SFTPServerSettings.json").Build();
-            string host = _configuration.GetSection(targetName + ":Address").Value ?? "localhost";
-            string port = _configuration.GetSection(targetName + ":Port").Value ?? "21";
-            string username = _configuration.GetSection(targetName + ":Username").Value ?? "";
-            string password = _configuration.GetSection(targetName + ":Password").Value ?? "";
-            string defaultPath = _configuration.GetSection(targetName + ":DefaultPath").Value ?? "/";
+            var configuration = new ConfigurationBuilder().SetBasePath(Directory.GetParent(workDir)!.ToString()).AddJsonFile(@"SFTPServerSettings.json").Build();
+            string host = configuration.GetSection(targetName + ":Address").Value ?? "localhost";
+            string port = configuration.GetSection(targetName + ":Port").Value ?? "21";
+            string username = configuration.GetSection(targetName + ":Username").Value ?? "";
+            string password = configuration.GetSection(targetName + ":Password").Value ?? "";
+            string defaultPath = configuration.GetSection(targetName + ":DefaultPath").Value ?? "/";
 
             if (string.IsNullOrEmpty(remotePath)) remotePath = defaultPath;
 
@@ -129,14 +129,14 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.Plugins.SFTP
                 ListDirectory(client, remotePath ?? "", ref files);
                 foreach (var file in files)
                     if (!string.IsNullOrEmpty(file))
-                        downloadedFiles.Add(file ?? "");
+                        listedFiles.Add(file ?? "");
 
                 client.Disconnect();
                 client.Dispose();
 
-                string files2 = string.Join(';', downloadedFiles);
-                if (files2.EndsWith(';')) files2 = files2[..^1];
-                return files2;
+                string fileList = string.Join(';', listedFiles);
+                if (fileList.EndsWith(';')) fileList = fileList[..^1];
+                return fileList;
             }
         }
 
