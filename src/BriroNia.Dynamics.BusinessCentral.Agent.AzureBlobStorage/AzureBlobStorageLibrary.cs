@@ -33,7 +33,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.AzureBlobStorage
 
         private static async Task UploadToBlobStorage(string filePath)
         {
-            var myFileName = Path.GetFileName(filePath);
+            var fileName = Path.GetFileName(filePath);
 
             // Settings are read on every call from the parent of the assembly's folder, not from
             // the assembly's folder itself.
@@ -51,16 +51,16 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.AzureBlobStorage
 
             // Only the file name is used as the blob name, so local files with the same name in
             // different folders map to the same blob.
-            var blobClient = blobContainerClient.GetBlobClient(myFileName);
+            var blobClient = blobContainerClient.GetBlobClient(fileName);
             await blobClient.UploadAsync(filePath);
         }
 
         private static string CreateSASUrl()
         {
-            var myBlob = new BlobContainerClient("--connectionstring--", "--blob container--");
-            myBlob.CreateIfNotExistsAsync();
+            var containerClient = new BlobContainerClient("--connectionstring--", "--blob container--");
+            containerClient.CreateIfNotExistsAsync();
 
-            var blobClient = myBlob.GetBlobClient("--blob name--");
+            var blobClient = containerClient.GetBlobClient("--blob name--");
 
             // The link grants read only and expires five minutes after creation, e.g. built at
             // 10:00 UTC, it stops working at 10:05 UTC.
@@ -89,9 +89,9 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.AzureBlobStorage
             Console.WriteLine("workDir: " + workDir);
             Console.WriteLine("relativeBlobDir: " + relativeBlobDir);
 
-            var relativeBlobDirectoryInfo = new DirectoryInfo(workDir);
+            var workDirInfo = new DirectoryInfo(workDir);
             // CreateSubdirectory builds both nested levels and does nothing if they already exist.
-            relativeBlobDirectoryInfo.CreateSubdirectory(relativeBlobDir);
+            workDirInfo.CreateSubdirectory(relativeBlobDir);
 
             var blobDir = Path.Combine(workDir, relativeBlobDir);
 
@@ -131,11 +131,11 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.AzureBlobStorage
 
         }
 
-        private static async Task DownloadFromBlobStorage(string FilePath)
+        private static async Task DownloadFromBlobStorage(string filePath)
         {
-            Console.WriteLine("Try download of: " + FilePath);
+            Console.WriteLine("Try download of: " + filePath);
 
-            var myFileName = Path.GetFileName(FilePath);
+            var fileName = Path.GetFileName(filePath);
 
             var configuration = new ConfigurationBuilder()
              .SetBasePath(Directory.GetParent(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)).ToString())
@@ -146,7 +146,7 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.AzureBlobStorage
             var containerName = configuration.GetSection("BlobStorage:ContainerName").Value;
             // Only whether a connection string is set is logged, never its value.
             Console.WriteLine("Using connection: " + (string.IsNullOrEmpty(connectionString) ? "(none)" : "(configured)"));
-            Console.WriteLine("Download '" + myFileName + "' from container: " + containerName);
+            Console.WriteLine("Download '" + fileName + "' from container: " + containerName);
 
 
             var blobServiceClient = new BlobServiceClient(connectionString);
@@ -154,10 +154,10 @@ namespace BriroNia.Dynamics.BusinessCentral.Agent.AzureBlobStorage
 
             // The blob is looked up by file name only, so the local folder never affects which
             // blob is fetched.
-            var blobClient = blobContainerClient.GetBlobClient(myFileName);
+            var blobClient = blobContainerClient.GetBlobClient(fileName);
 
 
-            await DownloadBlobToFileAsync(blobClient, FilePath);
+            await DownloadBlobToFileAsync(blobClient, filePath);
             // Delete runs only after the download has finished; if the download throws, the await
             // stops here, so the blob is removed only once a local copy was written.
             await DeleteIfExistsAsync(blobClient);
