@@ -14,7 +14,7 @@ public class BcAdmin : IAgentPlugin
     public string Publish(string AppPath, int SkipVerification)
     {
         // Only exactly 1 skips verification; any other value, such as 2 or -1, keeps verification.
-        if (SkipVerification == 1) { return "Publish, "+AppPath+", SkipVerification"; };
+        if (SkipVerification == 1) { return "Publish, "+AppPath+", SkipVerification"; }
 
         return "Publish, " + AppPath;
     }
